@@ -50,15 +50,17 @@ public static class PayloadInstaller
             if (!File.Exists(source) || new FileInfo(source).Length != file.Bytes || Hash(source) != file.Sha256)
                 throw new IOException("Berkas paket rusak atau hilang: " + file.Path);
         }
+        // Target asks the system for LocalApplicationData, so it is read once for all files.
+        var root = Target;
         foreach (var file in manifest.Files)
         {
             ct.ThrowIfCancellationRequested();
             report("Memasang " + file.Path + "…");
-            var target = Path.Combine(Target, file.Path);
+            var target = Path.Combine(root, file.Path);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(Path.Combine(payload, file.Path), target, true);
         }
         report("LANLATOR terpasang.");
-        return Path.Combine(Target, Executable);
+        return Path.Combine(root, Executable);
     }
 }
