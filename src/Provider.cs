@@ -1,11 +1,5 @@
 using System;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Windows;
 
 namespace ALBELIX.Setup;
 
