@@ -29,11 +29,11 @@ public partial class App : Application
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
         var panel = (Panel)root;
         var step1 = (FrameworkElement)panel.Children[0];
-        var complete = (FrameworkElement)panel.Children[1];
+        var splash = (FrameworkElement)panel.Children[1];
         step1.Measure(new Size(452, double.PositiveInfinity));
-        // The height is the taller of step one's natural height and the completion panel's fixed
-        // height, so either screen fits in one 452-wide image.
-        var size = new Size(452, Math.Max(step1.DesiredSize.Height, complete.IsVisible ? complete.Height : 0));
+        // The height is the taller of step one's natural height and the splash's height while it
+        // is shown, so either screen fits in one 452-wide image.
+        var size = new Size(452, Math.Max(step1.DesiredSize.Height, splash.IsVisible ? splash.Height : 0));
         root.Width = size.Width;
         root.Height = size.Height;
         // Measure, Arrange and UpdateLayout must run before Render, because the element is never
