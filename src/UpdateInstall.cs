@@ -28,14 +28,14 @@ public static class UpdateInstall
         using var stop = new CancellationTokenSource(TimeSpan.FromMinutes(3));
         try
         {
-            var setup = Array.IndexOf(args, "/wait-pid");
-            var version = Array.IndexOf(args, "/expected-version");
+            var pidIndex = Array.IndexOf(args, "/wait-pid");
+            var versionIndex = Array.IndexOf(args, "/expected-version");
             // Both /wait-pid and /expected-version must be present, each followed by a parseable
             // value, or nothing is installed.
-            if (setup < 0 || setup + 1 >= args.Length ||
-                !int.TryParse(args[setup + 1], out var pid) ||
-                version < 0 || version + 1 >= args.Length ||
-                !Version.TryParse(args[version + 1], out var expected))
+            if (pidIndex < 0 || pidIndex + 1 >= args.Length ||
+                !int.TryParse(args[pidIndex + 1], out var pid) ||
+                versionIndex < 0 || versionIndex + 1 >= args.Length ||
+                !Version.TryParse(args[versionIndex + 1], out var expected))
                 throw new IOException("Argumen pembaruan tidak lengkap.");
             Process? existing = null;
             // GetProcessById throws ArgumentException when no such process runs, meaning the app
@@ -59,7 +59,7 @@ public static class UpdateInstall
             }
             label.Text = "Memasang pembaruan terverifikasi…";
             var exe = await Task.Run(() => PayloadInstaller.InstallUpdateAsync(
-                AppContext.BaseDirectory, args[version + 1],
+                AppContext.BaseDirectory, args[versionIndex + 1],
                 text => app.Dispatcher.Invoke(() => label.Text = text), stop.Token));
             Process.Start(new ProcessStartInfo(exe)
             {
