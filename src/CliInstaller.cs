@@ -28,7 +28,7 @@ public static class CliInstaller
         if (p.Id == "grok-cli") candidates.Add(Path.Combine(home, ".grok/bin/grok.exe"));
         if (p.Id == "claude-cli") candidates.Add(Path.Combine(home, ".local/bin/claude.exe"));
         var pathFile = FindOnPath(p.Command + ".exe"); if (pathFile != null) candidates.Add(pathFile);
-        var codexWsl = Path.Combine(local, "OpenAI/Codex/bin"); if (p.Id == "codex" && Directory.Exists(codexWsl)) candidates.AddRange(Directory.EnumerateFiles(codexWsl, "codex.exe", SearchOption.AllDirectories).Take(20));
+        var codexBin = Path.Combine(local, "OpenAI/Codex/bin"); if (p.Id == "codex" && Directory.Exists(codexBin)) candidates.AddRange(Directory.EnumerateFiles(codexBin, "codex.exe", SearchOption.AllDirectories).Take(20));
         return candidates.FirstOrDefault(IsConsole);
     }
     public static bool IsConsole(string file)
