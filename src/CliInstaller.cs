@@ -33,7 +33,7 @@ public static class CliInstaller
     }
     public static bool IsConsole(string file)
     {
-        try { using var r = new BinaryReader(File.OpenRead(file)); if (r.ReadUInt16() != 23117) return false; r.BaseStream.Position = 0x3C; var p = r.ReadInt32(); if (p < 64 || p > r.BaseStream.Length - 96) return false; r.BaseStream.Position = p; if (r.ReadUInt32() != 17744) return false; r.BaseStream.Position = p + 24 + 68; return r.ReadUInt16() == 3; }
+        try { using var r = new BinaryReader(File.OpenRead(file)); if (r.ReadUInt16() != 0x5A4D) return false; r.BaseStream.Position = 0x3C; var p = r.ReadInt32(); if (p < 64 || p > r.BaseStream.Length - 96) return false; r.BaseStream.Position = p; if (r.ReadUInt32() != 0x4550) return false; r.BaseStream.Position = p + 24 + 68; return r.ReadUInt16() == 3; }
         catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; }
     }
     public static async Task<bool> VerifyAsync(string file, CancellationToken ct)
