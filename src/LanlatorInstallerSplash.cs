@@ -12,7 +12,7 @@ public sealed class LanlatorInstallerSplash : FrameworkElement
 	private readonly Particle[] particles;
 	private readonly BitmapImage logo = new(new Uri("pack://application:,,,/Assets/lanlator.png"));
 	private readonly Stopwatch timer = new();
-	private System.TimeSpan lastFrame;
+	private TimeSpan lastFrame;
 	private double elapsed;
 	private bool active, finished, snapshot;
 	public event Action Completed;
@@ -23,7 +23,7 @@ public sealed class LanlatorInstallerSplash : FrameworkElement
 		RenderOptions.SetBitmapScalingMode(this, BitmapScalingMode.HighQuality);
 		// The logo is scaled to 74 pixels wide, so each pixel becomes one dot; 74 is also used to
 		// size the dots.
-		var grid = new FormatConvertedBitmap(new TransformedBitmap(logo, new System.Windows.Media.ScaleTransform(74.0 / logo.PixelWidth, 74.0 / logo.PixelWidth)), System.Windows.Media.PixelFormats.Bgra32, null, 0);
+		var grid = new FormatConvertedBitmap(new TransformedBitmap(logo, new ScaleTransform(74.0 / logo.PixelWidth, 74.0 / logo.PixelWidth)), PixelFormats.Bgra32, null, 0);
 		var pixels = new byte[grid.PixelWidth * grid.PixelHeight * 4]; grid.CopyPixels(pixels, grid.PixelWidth * 4, 0);
 		var draws = new List<Particle>(); var brushPool = new Dictionary<int, Brush>();
 		for (var y = 0; y < grid.PixelHeight; y++) for (var x = 0; x < grid.PixelWidth; x++)
@@ -47,11 +47,11 @@ public sealed class LanlatorInstallerSplash : FrameworkElement
 		Unloaded += (_, _) => Stop();
 	}
 	private static double Ease(double value) { value = Math.Clamp(value, 0, 1); return value * value * (3 - 2 * value); }
-	private void Tick(object sender, System.EventArgs e)
+	private void Tick(object sender, EventArgs e)
 	{
 		// Redraws at most about every 30 ms; RenderingTime can repeat within a frame, and
 		// Rendering fires for every frame.
-		if (!active || e is not RenderingEventArgs args || args.RenderingTime - lastFrame < System.TimeSpan.FromMilliseconds(30)) return;
+		if (!active || e is not RenderingEventArgs args || args.RenderingTime - lastFrame < TimeSpan.FromMilliseconds(30)) return;
 		lastFrame = args.RenderingTime; elapsed = timer.Elapsed.TotalSeconds;
 		var totalDuration = SystemParameters.ClientAreaAnimation ? DurationSeconds : 1.2;
 		if (elapsed >= totalDuration)

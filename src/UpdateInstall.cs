@@ -12,7 +12,7 @@ public static class UpdateInstall
         {
             Text = "Menunggu LANLATOR ditutup…",
             Margin = new(24),
-            TextWrapping = System.Windows.TextWrapping.Wrap
+            TextWrapping = TextWrapping.Wrap
         };
         var window = new Window
         {
